@@ -1,0 +1,147 @@
+using System;
+using System.IO.Compression;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Brushes = System.Windows.Media.Brushes;
+using Button = System.Windows.Controls.Button;
+using Color = System.Windows.Media.Color;
+using FontFamily = System.Windows.Media.FontFamily;
+using Image = System.Windows.Controls.Image;
+using Orientation = System.Windows.Controls.Orientation;
+using Point = System.Windows.Point;
+
+namespace Lanberex
+{
+    internal class Toggle : Border
+    {
+        /// <summary>
+        /// Only Set updates the track and knob; writing this field alone leaves the visuals
+        /// unchanged.
+        /// </summary>
+        public bool Value;
+        private readonly Border track;
+        private readonly Ellipse knob;
+        private readonly TranslateTransform knobT = new TranslateTransform();
+
+        public Toggle(string title, string sub, bool v)
+        {
+            Cursor = Cursors.Hand;
+            Background = Th.Glass;
+            BorderBrush = Th.Stroke;
+            BorderThickness = new Thickness(1);
+            CornerRadius = new CornerRadius(18);
+            Padding = new Thickness(16, 11, 16, 11);
+            MouseEnter += (s, e) => { BorderBrush = Th.StrokeHi; };
+            MouseLeave += (s, e) => { BorderBrush = Th.Stroke; };
+            MouseLeftButtonUp += (s, e) => { e.Handled = true; Set(!Value, true); };
+            // Handling the press as well as the release keeps both from bubbling to parent
+            // elements; the state flips only on release.
+            MouseLeftButtonDown += (s, e) => { e.Handled = true; };
+            DockPanel dp = new DockPanel();
+            track = new Border { Width = 38, Height = 22, CornerRadius = new CornerRadius(11),
+                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            knob = new Ellipse { Width = 16, Height = 16, HorizontalAlignment = HorizontalAlignment.Left,
+                Margin = new Thickness(3, 0, 0, 0), RenderTransform = knobT };
+            track.Child = knob;
+            DockPanel.SetDock(track, Dock.Right);
+            dp.Children.Add(track);
+            StackPanel sp = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            sp.Children.Add(Th.T(title, 12.5, Th.Text, Th.Body6));
+            if (sub != null) sp.Children.Add(Th.T(sub, 11, Th.Muted, Th.Body5));
+            dp.Children.Add(sp);
+            Child = dp;
+            // The initial state is applied without animation so the knob starts in place.
+            Set(v, false);
+        }
+
+        private void Set(bool v, bool anim)
+        {
+            Value = v;
+            track.Background = v ? Th.Accent(45) : Th.B("#1AFFFFFF");
+            knob.Fill = v ? Brushes.White : Th.B("#CFD1D8");
+            // Travel of 16 keeps equal gaps: the 38-wide track holds a 16-wide knob at left margin
+            // 3, so at X = 16 it spans 19 to 35, leaving 3 on the right.
+            if (anim) Th.Anim(knobT, TranslateTransform.XProperty, v ? 16 : 0, 260);
+            else knobT.X = v ? 16 : 0;
+        }
+    }
+
+    internal class Btn : Border
+    {
+        public Action Click;
+        /// <summary>
+        /// Disabling dims to 60% opacity and drops the hand cursor; hover, press scaling and Click
+        /// are then skipped, but release and leave still restore the scale.
+        /// </summary>
+        public bool On { set { enabled = value; Opacity = value ? 1 : 0.6; Cursor = value ? Cursors.Hand : Cursors.Arrow; } }
+        private readonly TextBlock label;
+        private bool enabled = true;
+
+        public Btn(string text, string kind)
+        {
+            CornerRadius = new CornerRadius(14);
+            Padding = new Thickness(28, 0, 28, 0);
+            Height = 46;
+            MinWidth = 120;
+            Cursor = Cursors.Hand;
+            // The centred origin makes the 0.98 press scale shrink evenly toward the middle.
+            RenderTransformOrigin = new Point(.5, .5);
+            RenderTransform = new ScaleTransform(1, 1);
+            Brush fg = Th.Muted;
+            if (kind == "primary")
+            {
+                Background = Th.Accent(45);
+                fg = Th.OnAccent;
+                Effect = new DropShadowEffect { Color = Th.A1, BlurRadius = 30, ShadowDepth = 6, Direction = 270, Opacity = .32 };
+            }
+            else if (kind == "danger")
+            {
+                Background = Th.Danger();
+                fg = Brushes.White;
+                Effect = new DropShadowEffect { Color = Th.C("#FF4D6A"), BlurRadius = 28, ShadowDepth = 6, Direction = 270, Opacity = .3 };
+            }
+            else { Background = Th.Glass; BorderBrush = Th.Stroke; BorderThickness = new Thickness(1); }
+            label = Th.T(text, 13, fg, Th.Body7);
+            label.VerticalAlignment = VerticalAlignment.Center;
+            label.HorizontalAlignment = HorizontalAlignment.Center;
+            Child = label;
+            // Only "ghost" swaps text and border colour on hover; primary and danger buttons
+            // animate shadow opacity to 0.55 on hover and back to 0.32 on leave.
+            bool ghost = kind == "ghost";
+            MouseEnter += (s, e) =>
+            {
+                if (!enabled) return;
+                if (ghost) { label.Foreground = Th.Text; BorderBrush = Th.StrokeHi; }
+                else Th.Anim(Effect, DropShadowEffect.OpacityProperty, .55, 200);
+            };
+            // Not guarded by enabled, so a button disabled while hovered still returns to its idle
+            // look.
+            MouseLeave += (s, e) =>
+            {
+                if (ghost) { label.Foreground = Th.Muted; BorderBrush = Th.Stroke; }
+                else Th.Anim(Effect, DropShadowEffect.OpacityProperty, .32, 250);
+                Th.Anim(RenderTransform, ScaleTransform.ScaleXProperty, 1, 150);
+                Th.Anim(RenderTransform, ScaleTransform.ScaleYProperty, 1, 150);
+            };
+            MouseLeftButtonDown += (s, e) =>
+            {
+                e.Handled = true;
+                if (enabled) { Th.Anim(RenderTransform, ScaleTransform.ScaleXProperty, .98, 80); Th.Anim(RenderTransform, ScaleTransform.ScaleYProperty, .98, 80); }
+            };
+            MouseLeftButtonUp += (s, e) =>
+            {
+                e.Handled = true;
+                Th.Anim(RenderTransform, ScaleTransform.ScaleXProperty, 1, 150);
+                Th.Anim(RenderTransform, ScaleTransform.ScaleYProperty, 1, 150);
+                // Click fires on release, after the scale-back animations start.
+                if (enabled && Click != null) Click();
+            };
+        }
+    }
+}
