@@ -149,7 +149,7 @@ namespace Lanberex
                 foreach (var sub in key.GetSubKeyNames())
                 {
                     // Our own current registration is never treated as a legacy install.
-                    if (sub == "DalnefenLauncher") continue;
+                    if (string.Equals(sub, "DalnefenLauncher", StringComparison.OrdinalIgnoreCase)) continue;
                     using (var k = key.OpenSubKey(sub))
                     {
                         var dn = k == null ? null : k.GetValue("DisplayName") as string;
@@ -187,7 +187,7 @@ namespace Lanberex
                 if (key == null) return;
                 foreach (var sub in key.GetSubKeyNames())
                 {
-                    if (sub == "DalnefenLauncher") continue;
+                    if (string.Equals(sub, "DalnefenLauncher", StringComparison.OrdinalIgnoreCase)) continue;
                     using (var k = key.OpenSubKey(sub))
                     {
                         var dn = k == null ? null : k.GetValue("DisplayName") as string;

@@ -21,4 +21,13 @@ namespace Lanberex
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Dalnefen RP"); }
         }
     }
+
+    /// <summary>
+    /// Display names under which setups registered the launcher: the current one and the old
+    /// package name.
+    /// </summary>
+    static class Product
+    {
+        public static readonly string[] LegacyDisplayNames = { "Dalnefen RP", "dalnefen-launcher" };
+    }
 }

@@ -87,7 +87,7 @@ namespace Lanberex
             return b;
         }
 
-        public static Brush Accent(double angle)
+        public static Brush Accent(double angle = 45)
         {
             // The angle is in degrees and runs from A1 to A2.
             var b = new LinearGradientBrush(A1, A2, angle);

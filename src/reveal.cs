@@ -83,7 +83,7 @@ namespace Lanberex
         private readonly TextBlock label;
         private bool enabled = true;
 
-        public Btn(string text, string kind)
+        public Btn(string text, string style)
         {
             CornerRadius = new CornerRadius(14);
             Padding = new Thickness(28, 0, 28, 0);
@@ -94,13 +94,13 @@ namespace Lanberex
             RenderTransformOrigin = new Point(.5, .5);
             RenderTransform = new ScaleTransform(1, 1);
             Brush fg = Th.Muted;
-            if (kind == "primary")
+            if (style == "primary")
             {
                 Background = Th.Accent(45);
                 fg = Th.OnAccent;
                 Effect = new DropShadowEffect { Color = Th.A1, BlurRadius = 30, ShadowDepth = 6, Direction = 270, Opacity = .32 };
             }
-            else if (kind == "danger")
+            else if (style == "danger")
             {
                 Background = Th.Danger();
                 fg = Brushes.White;
@@ -113,7 +113,7 @@ namespace Lanberex
             Child = label;
             // Only "ghost" swaps text and border colour on hover; primary and danger buttons
             // animate shadow opacity to 0.55 on hover and back to 0.32 on leave.
-            bool ghost = kind == "ghost";
+            bool ghost = style == "ghost";
             MouseEnter += (s, e) =>
             {
                 if (!enabled) return;
@@ -142,6 +142,58 @@ namespace Lanberex
                 // Click fires on release, after the scale-back animations start.
                 if (enabled && Click != null) Click();
             };
+        }
+    }
+
+    internal class ProgressView
+    {
+        public readonly StackPanel Root;
+        private readonly TextBlock step, hint, pct;
+        private readonly ScaleTransform fillT = new ScaleTransform(0, 1);
+
+        public ProgressView(string title)
+        {
+            Root = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            var head = Th.T(title, 21, Th.Text, Th.Display);
+            head.LineHeight = 29;
+            Root.Children.Add(head);
+            step = Th.T("", 12.5, Th.Muted, Th.Body5);
+            step.Margin = new Thickness(0, 10, 0, 0);
+            Root.Children.Add(step);
+            // The fill spans the whole track and is scaled from its left edge, so its width
+            // follows the fraction before the track has been measured.
+            var track = new Border { Height = 10, CornerRadius = new CornerRadius(5), Background = Th.Glass,
+                BorderBrush = Th.Stroke, BorderThickness = new Thickness(1), Margin = new Thickness(0, 22, 0, 10) };
+            track.Child = new Border { CornerRadius = new CornerRadius(4), Background = Th.Accent(),
+                RenderTransformOrigin = new Point(0, .5), RenderTransform = fillT };
+            Root.Children.Add(track);
+            DockPanel row = new DockPanel();
+            pct = Th.T("0%", 11, Th.Text, Th.Body7);
+            DockPanel.SetDock(pct, Dock.Right);
+            row.Children.Add(pct);
+            hint = Th.T("", 11, Th.Muted, Th.Body5);
+            row.Children.Add(hint);
+            Root.Children.Add(row);
+        }
+
+        /// <summary>
+        /// Called from the worker thread as Core.Progress; the controls are updated on Root's
+        /// dispatcher.
+        /// </summary>
+        public void Report(string line, double fraction, string hint)
+        {
+            Root.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                step.Text = line;
+                this.hint.Text = hint;
+                pct.Text = Math.Round(fraction * 100) + "%";
+                Th.Anim(fillT, ScaleTransform.ScaleXProperty, fraction, 300);
+            }));
+        }
+
+        public void Finish()
+        {
+            Th.Anim(fillT, ScaleTransform.ScaleXProperty, 1, 400);
         }
     }
 }
