@@ -26,6 +26,8 @@ namespace Lanberex
             Func<string, bool> isQuiet = a => string.Equals(a, "/S", StringComparison.OrdinalIgnoreCase);
             bool quiet = args.Any(isQuiet);
             var here = Path.GetDirectoryName(exe);
+            // The folder is the first argument other than /S (past the /shot ones), since a Mono
+            // path starts with "/" as well.
             var dir = args.Skip(shot ? 3 : 0).FirstOrDefault(a => !isQuiet(a)) ?? here;
             // Windows keeps a running exe locked, so the folder it runs from can't be removed:
             // a copy in a new temp folder does the removal instead.
