@@ -50,11 +50,13 @@ namespace Lanberex
         public static string Normalize(string dir)
         {
             // Pasted paths come with spaces and quotes. Trailing slashes are trimmed so
-            // GetFileName returns the last folder name rather than an empty string. Example:
+            // GetFileName returns the last folder name rather than an empty string; a drive's
+            // root keeps its own, since a bare "D:" means that drive's current folder. Example:
             // "\"D:\\Games\\\"" becomes D:\Games, and since it lacks the exe and isn't a launcher
             // folder name, the result is D:\Games\Dalnefen RP.
             var p = dir.Trim().Trim('"');
-            dir = Path.GetFullPath(p.TrimEnd('\\', '/'));
+            dir = Path.GetFullPath(p);
+            if (dir != Path.GetPathRoot(dir)) dir = dir.TrimEnd('\\', '/');
             var name = Path.GetFileName(dir);
             // A folder that already holds the launcher exe is kept as chosen, whatever its name.
             if (File.Exists(Path.Combine(dir, Info.Exe)))

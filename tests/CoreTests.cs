@@ -92,6 +92,9 @@ namespace Lanberex.Tests
             Assert.Equal(Path.Combine(games, "dalnefen-launcher"), Core.Normalize(Path.Combine(games, "dalnefen-launcher")));
             var withExe = NewDir("Anything", true);
             Assert.Equal(withExe, Core.Normalize(withExe));
+            // The root of a drive keeps its separator, so our folder goes right under it.
+            var root = Path.GetPathRoot(games);
+            Assert.Equal(Path.Combine(root, "Dalnefen RP"), Core.Normalize(root));
         }
 
         [Fact]
