@@ -1,20 +1,10 @@
 using System;
-using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using System.Windows.Threading;
-using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using Color = System.Windows.Media.Color;
-using FontFamily = System.Windows.Media.FontFamily;
-using Image = System.Windows.Controls.Image;
-using Orientation = System.Windows.Controls.Orientation;
-using Point = System.Windows.Point;
 
 namespace Lanberex
 {

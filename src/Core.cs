@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using System.Windows;
 using Microsoft.Win32;
 
 namespace Lanberex
