@@ -460,7 +460,7 @@ namespace Lanberex
             var data = new Toggle("Удалить настройки лаунчера",
                 "Игру и аккаунт это не затрагивает", false);
             data.Margin = new Thickness(0, 20, 0, 0);
-            if (!string.IsNullOrEmpty("Dalnefen RP")) col.Children.Add(data);
+            col.Children.Add(data);
 
             var next = new Btn("Удалить", style: "danger");
             var bottom = Buttons(new Btn("Отмена", style: "ghost") { Click = Close }, next);
@@ -483,10 +483,7 @@ namespace Lanberex
                 {
                     busy = false;
                     if (t.Exception != null)
-                    {
-                        var ex = t.Exception.InnerException ?? (Exception)t.Exception;
-                        ShowPage(Error(ex, () => RunUninstall(data)));
-                    }
+                        ShowPage(Error(t.Exception.InnerException ?? t.Exception, () => RunUninstall(data)));
                     else
                     {
                         pv.Finish();
@@ -497,7 +494,7 @@ namespace Lanberex
                             col.Children.Add(Heading("Dalnefen RP\nудалён"));
                             // The message depends on whether the user chose to delete the
                             // settings.
-                            col.Children.Add(Sub(data || string.IsNullOrEmpty("Dalnefen RP")
+                            col.Children.Add(Sub(data
                                 ? "Всё удалено."
                                 : "Настройки лаунчера сохранены. Игра и аккаунт на месте."));
                             var done = new Btn("Закрыть", style: "primary");
@@ -608,7 +605,7 @@ namespace Lanberex
                 // 1700 ms lets the page animations settle before the capture.
                 DelayThen(1700, () =>
                 {
-                    var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+                    var dpi = VisualTreeHelper.GetDpi(this);
                     // The size is scaled to the monitor DPI. At 150 %, a 700×460 window gives a
                     // 1050×690 px image at 144 dpi, including the transparent margin.
                     var src = new RenderTargetBitmap(
