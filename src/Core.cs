@@ -63,7 +63,6 @@ namespace Lanberex
             // A folder already named as a launcher folder is used as is, so normalising twice
             // never nests "Dalnefen RP" twice.
             if (!string.Equals(name, "Dalnefen RP", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(name, "Dalnefen RP", StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(name, "dalnefen-launcher", StringComparison.OrdinalIgnoreCase))
                 dir = Path.Combine(dir, "Dalnefen RP");
             return dir;
